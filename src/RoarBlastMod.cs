@@ -16,6 +16,8 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.Rendering;
 
+[assembly: MelonInfo(typeof(JalriNor.RoarBlastMod), "JalriNor", "1.0.0", "Norvezo")]
+
 namespace JalriNor
 {
     public class RoarBlastMod : MelonMod
