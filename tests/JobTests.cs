@@ -45,6 +45,11 @@ public class JobTests : ModTest
         });
         var sideAt = Centre(side);
         var log = Roar(Key.W);
+        var launched = front.GetComponentsInChildren<Rigidbody>()[0].velocity;
+        Assert.True(launched.z > 50f && launched.y > 10f);
+        foreach (var r in front.GetComponentsInChildren<Rigidbody>()) r.velocity = Vector3.zero;   // stopped by something
+        Host.Frame(Mod);
+        Assert.True(front.GetComponentsInChildren<Rigidbody>()[0].velocity.z > 35f);               // and pushed on
         Run(1.5f);
         Assert.Contains("[Roar] Blasted 'Front' (target)", log);
         Assert.Contains("[Roar] BLAST! 1 player(s) caught", log);
