@@ -83,9 +83,9 @@ public static class Host
     // game's own update, late update.
     public static void Frame(MelonMod mod, params Key[] held)
     {
-        Time.Advance(Step);
         foreach (var key in Enum.GetValues<Key>())
             if (held.Contains(key)) Keyboard.current[key].Press(); else Keyboard.current[key].Release();
+        Time.Advance(Step);
         mod.OnFixedUpdate();
         Physics.Simulate(Step);
         mod.OnUpdate();

@@ -9,8 +9,7 @@ namespace UnityEngine.InputSystem
     public class Keyboard
     {
         private readonly System.Collections.Generic.Dictionary<Key, KeyControl> keys = new();
-        // Host's to set: null when no keyboard is plugged in.
-        public static Keyboard current { get; set; } = new Keyboard();
+        public static Keyboard current { get; } = new Keyboard();
         public KeyControl this[Key key] => keys.TryGetValue(key, out var k) ? k : keys[key] = new KeyControl();
     }
 
@@ -31,11 +30,11 @@ namespace UnityEngine.InputSystem.Controls
     {
         private int pressedFrame = -1;
         public bool isPressed { get; private set; }
-        // True in the frame in which the press came.
+        // True in the first frame after the press came.
         public bool wasPressedThisFrame => isPressed && pressedFrame == Time.frameCount;
 
-        // Host's: the button goes down in the current frame, or up.
-        public void Press() { if (!isPressed) pressedFrame = Time.frameCount; isPressed = true; }
+        // Host's, between frames: the button goes down, or up.
+        public void Press() { if (!isPressed) pressedFrame = Time.frameCount + 1; isPressed = true; }
         public void Release() => isPressed = false;
     }
 

@@ -219,7 +219,6 @@ namespace UnityEngine
         public bool HasProperty(string property) => shader.properties.Contains(property);
         public void SetTexture(string property, Texture texture) => values[property] = texture;
         public void SetColor(string property, Color color) => values[property] = color;
-        public Color GetColor(string property) => values.TryGetValue(property, out var c) ? (Color)c : default;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
     }
 

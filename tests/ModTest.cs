@@ -37,6 +37,7 @@ public abstract class ModTest
         File.Delete(Path.Combine(UserData, "NorvezoRoarFacing.txt"));
         Time.timeScale = 1f;
         EventSystem.current = null;
+        Gamepad.current = null;
         Host.Player = null;
         Mod = MelonMod.Load(typeof(JalriNor.RoarBlastMod).Assembly);
         Mod.OnInitializeMelon();

@@ -30,6 +30,19 @@ public class RuleTests : ModTest
     }
 
     [Fact]
+    public void Gamepad_east_double_tap_roars_along_the_left_stick()
+    {
+        Arena(() => Host.Beast("Front", new Vector3(0f, 0f, 8f), 180f));
+        var pad = Gamepad.current = new Gamepad();
+        pad.leftStick.value = new Vector2(0f, 1f);
+        var log = During(() =>
+        {
+            for (int i = 0; i < 4; i++) { if (i % 2 == 0) pad.buttonEast.Press(); else pad.buttonEast.Release(); Host.Frame(Mod); }
+        });
+        Assert.Contains("[Roar] Facing from stick -- locked onto player 'Front' in front", log);
+    }
+
+    [Fact]
     public void Cone_edges_and_a_locked_target_above_the_height_band()
     {
         var crates = new System.Collections.Generic.Dictionary<string, Rigidbody>();
