@@ -103,14 +103,14 @@ public static class Host
             var cam = Camera.main.transform;
             var fwd = cam.forward; fwd.y = 0f;
             var right = cam.right; right.y = 0f;
-            var walk = fwd.normalized * ((kb[Key.W].isPressed ? 1 : 0) - (kb[Key.S].isPressed ? 1 : 0))
-                     + right.normalized * ((kb[Key.D].isPressed ? 1 : 0) - (kb[Key.A].isPressed ? 1 : 0));
+            var walk = (fwd.normalized * ((kb[Key.W].isPressed ? 1 : 0) - (kb[Key.S].isPressed ? 1 : 0))
+                     + right.normalized * ((kb[Key.D].isPressed ? 1 : 0) - (kb[Key.A].isPressed ? 1 : 0))).normalized;
             foreach (var rb in Player.GetComponentsInChildren<Rigidbody>())
             {
                 var v = rb.velocity;
                 if (walk.sqrMagnitude > 0.1f)
                 {
-                    v.x = walk.normalized.x * WalkSpeed; v.z = walk.normalized.z * WalkSpeed;
+                    v.x = walk.x * WalkSpeed; v.z = walk.z * WalkSpeed;
                     rb.transform.rotation = Quaternion.LookRotation(walk);
                 }
                 if (kb[Key.Space].wasPressedThisFrame) v.y += HopSpeed;

@@ -88,8 +88,7 @@ public abstract class ModTest
     // A double tap, then the brace.
     protected string Roar(params Key[] held) => During(() => { DoubleTap(held); Run(0.3f, held); });
 
-    protected static Vector3 Centre(Transform beast) =>
-        beast.GetComponentsInChildren<Rigidbody>().Aggregate(Vector3.zero, (s, r) => s + r.position) / beast.GetComponentsInChildren<Rigidbody>().Length;
+    protected static Vector3 Centre(Transform beast) => JalriNor.Beasts.AveragePosition(beast.GetComponentsInChildren<Rigidbody>().ToList());
 
     protected static void Move(Transform beast, Vector3 by)
     {
