@@ -40,7 +40,7 @@ namespace UnityEngine
         {
             if (obj is GameObject go) go.DestroyTree();
             else if (obj is Component c && obj is not Transform) { c.gameObject.components.Remove(c); c.destroyed = true; }
-            else if (obj is not null) obj.destroyed = true;
+            else if (obj is not null and not Transform) obj.destroyed = true;
         }
 
         public static void DontDestroyOnLoad(Object obj)
@@ -52,7 +52,7 @@ namespace UnityEngine
         // Every live component of type T on an active object, in creation order.
         public static T[] FindObjectsOfType<T>() where T : Object =>
             GameObject.live.Where(g => g.activeInHierarchy)
-                .SelectMany(g => g is T self ? new Object[] { self } : g.components.ToArray()).OfType<T>().ToArray();
+                .SelectMany(g => g.components.Prepend<Object>(g)).OfType<T>().ToArray();
     }
 
     public class GameObject : Object
