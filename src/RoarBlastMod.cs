@@ -944,7 +944,7 @@ namespace JalriNor
             try
             {
                 var cam = Camera.main;
-                if (cam == null || Time.time > shakeUntil) return;
+                if (cam == null || Time.time >= shakeUntil) return;
                 // Fades linearly from 1 to 0 over the shake. With strength 0.35 and duration 0.72,
                 // at 0.36 s left the fade is 0.5 and the offset is at most 0.175 units.
                 float fade = (shakeUntil - Time.time) / shakeDuration;
