@@ -699,32 +699,32 @@ internal static class CartoonFx
                 p.go.transform.localScale = Vector3.zero;
                 continue;
             }
-            float g = age / p.life;
-            if (g >= 1f)
+            float progress = age / p.life;
+            if (progress >= 1f)
             {
                 UnityEngine.Object.Destroy(p.go);
                 pieces.RemoveAt(n);
                 continue;
             }
-            Transform h = p.go.transform;
-            Vector3 i = p.maxScale;
+            Transform tr = p.go.transform;
+            Vector3 full = p.maxScale;
             switch (p.kind)
             {
                 case Kind.Ring:
                     {
-                        float o = EaseOut(g);
+                        float eased = EaseOut(progress);
                         // The diameter grows with ease-out while the height thins linearly.
-                        h.localScale = new Vector3(i.x * o, i.y * (1f - g), i.z * o);
+                        tr.localScale = new Vector3(full.x * eased, full.y * (1f - progress), full.z * eased);
                         break;
                     }
                 case Kind.Puff:
                     {
                         // Reaches full size at 40% of life, holds, then shrinks linearly over the
                         // last 40%.
-                        float part = EaseOut(Mathf.Min(1f, g * 2.5f));
-                        float visible = (g > 0.6f) ? (1f - (g - 0.6f) / 0.4f) : 1f;
-                        h.localScale = i * part * visible;
-                        h.position += p.velocity * dt;
+                        float part = EaseOut(Mathf.Min(1f, progress * 2.5f));
+                        float visible = (progress > 0.6f) ? (1f - (progress - 0.6f) / 0.4f) : 1f;
+                        tr.localScale = full * part * visible;
+                        tr.position += p.velocity * dt;
                         // Drag: at 60 fps this multiplies velocity by about 0.93 each frame.
                         p.velocity *= (1f - 4f * dt);
                         break;
@@ -733,18 +733,18 @@ internal static class CartoonFx
                     {
                         // Falls under the project's gravity setting and tumbles at up to 720°/s.
                         p.velocity += Physics.gravity * dt;
-                        h.position += p.velocity * dt;
-                        h.Rotate(p.spin * dt);
-                        float visible = (g > 0.75f) ? (1f - (g - 0.75f) / 0.25f) : 1f;
-                        h.localScale = i * visible;
+                        tr.position += p.velocity * dt;
+                        tr.Rotate(p.spin * dt);
+                        float visible = (progress > 0.75f) ? (1f - (progress - 0.75f) / 0.25f) : 1f;
+                        tr.localScale = full * visible;
                         break;
                     }
                 case Kind.Pillar:
                     {
                         // Widens over the first 15% of life, then narrows linearly. The height
                         // stays at full throughout.
-                        float part = (g < 0.15f) ? EaseOut(g / 0.15f) : (1f - (g - 0.15f) / 0.85f);
-                        h.localScale = new Vector3(i.x * part, i.y, i.z * part);
+                        float part = (progress < 0.15f) ? EaseOut(progress / 0.15f) : (1f - (progress - 0.15f) / 0.85f);
+                        tr.localScale = new Vector3(full.x * part, full.y, full.z * part);
                         break;
                     }
                 case Kind.Bolt:
@@ -752,18 +752,18 @@ internal static class CartoonFx
                         // Each frame a bolt segment is hidden with a 25% chance, which gives the
                         // flicker.
                         p.rend.enabled = UnityEngine.Random.value > 0.25f;
-                        float fade = (g > 0.6f) ? (1f - (g - 0.6f) / 0.4f) : 1f;
+                        float fade = (progress > 0.6f) ? (1f - (progress - 0.6f) / 0.4f) : 1f;
                         // Only thickness fades, in the last 40%. The length stays, so the bolt
                         // stays connected.
-                        h.localScale = new Vector3(i.x * fade, i.y * fade, i.z);
+                        tr.localScale = new Vector3(full.x * fade, full.y * fade, full.z);
                         break;
                     }
                 case Kind.Crack:
                     {
                         // Grows along z over the first 12% and loses width after 70%.
-                        float part = EaseOut(Mathf.Min(1f, g / 0.12f));
-                        float visible = (g > 0.7f) ? (1f - (g - 0.7f) / 0.3f) : 1f;
-                        h.localScale = new Vector3(i.x * visible, i.y, i.z * part);
+                        float part = EaseOut(Mathf.Min(1f, progress / 0.12f));
+                        float visible = (progress > 0.7f) ? (1f - (progress - 0.7f) / 0.3f) : 1f;
+                        tr.localScale = new Vector3(full.x * visible, full.y, full.z * part);
                         break;
                     }
                 case Kind.Shock:
@@ -775,35 +775,35 @@ internal static class CartoonFx
                         if (perp.sqrMagnitude < 0.01f) perp = Vector3.Cross(axis, Vector3.right);
                         perp = perp.normalized;
                         Vector3 perp2 = Vector3.Cross(perp, axis).normalized;
-                        float eased = EaseOut(g);
+                        float eased = EaseOut(progress);
                         float r = Mathf.Lerp(p.r0, p.r1, eased);
                         // speed was stored as travel / life, so this is travel * eased. The ring
                         // moves the full travel distance by the end.
                         Vector3 center = p.origin + axis * (p.speed * p.life * eased);
                         Vector3 radial = perp * Mathf.Cos(p.angle) + perp2 * Mathf.Sin(p.angle);
                         Vector3 tangent = -perp * Mathf.Sin(p.angle) + perp2 * Mathf.Cos(p.angle);
-                        h.position = center + radial * r;
+                        tr.position = center + radial * r;
                         // Each cube's length follows the ring's tangent and its up follows the
                         // travel axis, so the ring lies flat across the aim.
-                        h.rotation = Quaternion.LookRotation(tangent, axis);
+                        tr.rotation = Quaternion.LookRotation(tangent, axis);
                         // Each cube is the circumference divided by segments, plus 15% overlap.
                         // For example, r = 2.6 with 28 segments gives 2π·2.6/28·1.15 ≈ 0.67.
                         float seg = Mathf.PI * 2f * r / p.segments * 1.15f;
                         // Thickness holds until 70% of life, then fades to zero.
-                        float thick = i.x * ((g < 0.7f) ? 1f : (1f - (g - 0.7f) / 0.3f));
-                        h.localScale = new Vector3(thick, thick, seg);
+                        float thick = full.x * ((progress < 0.7f) ? 1f : (1f - (progress - 0.7f) / 0.3f));
+                        tr.localScale = new Vector3(thick, thick, seg);
                         break;
                     }
                 case Kind.Beam:
                     {
-                        float len = i.y * EaseOut(Mathf.Min(1f, g / 0.12f));
+                        float len = full.y * EaseOut(Mathf.Min(1f, progress / 0.12f));
                         // Full width while the beam extends over the first 12%, then it narrows to
                         // zero.
-                        float w = (g < 0.12f) ? 1f : (1f - EaseOut((g - 0.12f) / 0.88f));
-                        h.localScale = new Vector3(i.x * w, len, i.z * w);
+                        float w = (progress < 0.12f) ? 1f : (1f - EaseOut((progress - 0.12f) / 0.88f));
+                        tr.localScale = new Vector3(full.x * w, len, full.z * w);
                         // Puts the cylinder's center len along dir, so its base stays at origin
                         // while it grows.
-                        h.position = p.origin + p.dir * len;
+                        tr.position = p.origin + p.dir * len;
                         break;
                     }
                 case Kind.Glow:
@@ -811,24 +811,24 @@ internal static class CartoonFx
                         // Pulse runs between 0.7 and 1.0 at 40 rad/s, about 6.4 Hz.
                         float pulse = 0.85f + 0.15f * Mathf.Sin(age * 40f);
                         // Ramps in over the first 10%, then fades linearly to zero.
-                        float env = (g < 0.1f) ? (g / 0.1f) : (1f - (g - 0.1f) / 0.9f);
-                        h.localScale = i * pulse * env;
+                        float env = (progress < 0.1f) ? (progress / 0.1f) : (1f - (progress - 0.1f) / 0.9f);
+                        tr.localScale = full * pulse * env;
                         break;
                     }
                 case Kind.Blast:
                     {
                         // Starts at 35% size and reaches full size at about 62% of life.
-                        float grow = 0.35f + 0.65f * EaseOut(Mathf.Min(1f, g * 1.6f));
-                        float visible = (g > 0.65f) ? (1f - (g - 0.65f) / 0.35f) : 1f;
-                        h.localScale = i * grow * visible;
-                        h.position += p.velocity * dt;
+                        float grow = 0.35f + 0.65f * EaseOut(Mathf.Min(1f, progress * 1.6f));
+                        float visible = (progress > 0.65f) ? (1f - (progress - 0.65f) / 0.35f) : 1f;
+                        tr.localScale = full * grow * visible;
+                        tr.position += p.velocity * dt;
                         p.velocity *= (1f - 1.2f * dt);
                         break;
                     }
                 case Kind.Spark:
                     {
-                        h.position += p.velocity * dt;
-                        h.localScale = i * (1f - g);
+                        tr.position += p.velocity * dt;
+                        tr.localScale = full * (1f - progress);
                         break;
                     }
             }
