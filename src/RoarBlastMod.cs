@@ -545,7 +545,7 @@ namespace JalriNor
 
         // The closest beast within maxAngle of your facing wins.  Also reports whether
         // someone is standing close behind you.
-        private Transform PickTarget(Vector3 myPos, Vector3 facing, out bool someoneBehind, float maxAngle = 70f)
+        private Transform PickTarget(Vector3 myPos, Vector3 facing, out bool someoneBehind, float maxAngle = FrontAngle)
         {
             Transform best = null;
             float bestScore = float.MaxValue;
@@ -727,7 +727,7 @@ namespace JalriNor
                 lastStream = Time.time;
 
                 Vector3 mouth = HeadPosition() + blastDir * 0.6f;
-                CartoonFx.RoarBurst(mouth, blastDir, myRoot, 16f);
+                CartoonFx.RoarBurst(mouth, blastDir, myRoot, Range);
                 Sfx.Play("zap", 0.8f);
                 Shake(0.35f, 0.72f);
 
@@ -759,7 +759,7 @@ namespace JalriNor
             if (Time.time - lastStream >= StreamEvery)
             {
                 lastStream = Time.time;
-                CartoonFx.RoarStream(mouth, blastDir, myRoot, 16f);
+                CartoonFx.RoarStream(mouth, blastDir, myRoot, Range);
                 RefreshVictims(mouth);
                 BlowObjects(mouth, firstHit: false);
             }
