@@ -291,11 +291,11 @@ internal static class Sfx
             }
             // This counts 16-bit samples across all channels, which are interleaved. For example,
             // 4000 stereo bytes give 2000 samples, or 1000 per channel.
-            int frames = dataLen / 2;
-            var data = new float[frames];
-            for (int i = 0; i < frames; i++)
+            int samples = dataLen / 2;
+            var data = new float[samples];
+            for (int i = 0; i < samples; i++)
                 data[i] = BitConverter.ToInt16(b, dataStart + i * 2) / 32768f;
-            var clip = AudioClip.Create("Norvezo_" + name, frames / channels, channels, rate, false);
+            var clip = AudioClip.Create("Norvezo_" + name, samples / channels, channels, rate, false);
             clip.SetData(data, 0);
             return clip;
         }
