@@ -62,7 +62,7 @@ namespace JalriNor
         private Transform target;
         private bool grabbing;
 
-        private class Victim { public Transform root; public List<Rigidbody> body; }
+        private class Victim { public Transform root; public List<Rigidbody> bodies; }
         private readonly List<Victim> victims = new();
         private readonly HashSet<int> alreadyHit = new();
         private readonly List<Rigidbody> objects = new();
@@ -226,13 +226,13 @@ namespace JalriNor
             if (!string.IsNullOrEmpty(torsoName))
                 foreach (var r in bodies) if (r != null && r.name == torsoName) return r;
 
-            Vector3 themCenter = Beasts.AveragePosition(bodies);
+            Vector3 center = Beasts.AveragePosition(bodies);
             Rigidbody best = null; float bestDist = float.MaxValue;
             foreach (var r in bodies)
             {
                 if (r == null) continue;
                 string n = r.name.ToLowerInvariant();
-                float d = (r.position - themCenter).sqrMagnitude;
+                float d = (r.position - center).sqrMagnitude;
                 // Halving the distance on the name match: d is squared, so a factor of 0.25 makes
                 // a chest 0.6 units from the centre score like a plain body 0.3 units away.
                 if (n.Contains("chest") || n.Contains("torso") || n.Contains("spine") || n.Contains("body")) d *= 0.25f;
@@ -818,7 +818,7 @@ namespace JalriNor
                 // Once caught, a beast stays a victim for the rest of the roar and is pushed every
                 // step, even after leaving the cone. Its body list is the one taken at this
                 // moment.
-                victims.Add(new Victim { root = r, body = bodies });
+                victims.Add(new Victim { root = r, bodies = bodies });
 
                 if (alreadyHit.Add(id))          // launch only once per roar
                 {
@@ -859,8 +859,8 @@ namespace JalriNor
                 // checkedIds stops several colliders on one body from launching it twice.
                 if (myIds.Contains(id) || !checkedIds.Add(id)) continue;
 
-                var obj = r.name?.ToLowerInvariant() ?? "";
-                if (obj.StartsWith("actor")) continue;
+                var lowerName = r.name?.ToLowerInvariant() ?? "";
+                if (lowerName.StartsWith("actor")) continue;
 
                 var owner = Beasts.GetBeastRoot(r.transform);
                 if (Beasts.IsBeast(owner))
@@ -900,8 +900,8 @@ namespace JalriNor
             foreach (var v in victims)
             {
                 if (v.root == null) continue;
-                Vector3 pushDir = AwayFromMe(Beasts.AveragePosition(v.body));
-                foreach (var r in v.body)
+                Vector3 pushDir = AwayFromMe(Beasts.AveragePosition(v.bodies));
+                foreach (var r in v.bodies)
                 {
                     if (r == null) continue;
                     var vel = r.velocity;
