@@ -137,7 +137,7 @@ namespace JalriNor
                 // later is not seen.
                 if (!System.IO.Directory.Exists(mods)) return modNames;
 
-                var entries = new System.Collections.Generic.List<string>();
+                var entries = new List<string>();
                 entries.AddRange(System.IO.Directory.GetDirectories(mods, "*", System.IO.SearchOption.AllDirectories));
                 foreach (string f in System.IO.Directory.GetFiles(mods, "*", System.IO.SearchOption.AllDirectories))
                     if (!f.EndsWith(".dll", System.StringComparison.OrdinalIgnoreCase)) entries.Add(f);
