@@ -4,7 +4,7 @@
 //   3) a generated fallback
 // Sound names:
 //   slam.wav    — low thunder rumble
-//   boom.wav    — the blast hit (bass wallop + low boom)
+//   roar.wav    — the blast hit (bass wallop + low boom)
 //   charge.wav  — the charging buildup (glitter + swell)
 //   zap.wav     — tiny shock pops when blast parts hit something
 // Custom files must be 16-bit PCM WAVs.
